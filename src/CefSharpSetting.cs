@@ -233,7 +233,8 @@ namespace quameVik.CoreCefSharp
 
             EnableDevTools = debuggingPort > 0;
             IsDebug = EnableDevTools;
-            lang = GetLangName(webUrl);
+            var foundLang = GetLangName(webUrl);
+            lang = lang.IsEmpty() ? foundLang : lang;
             if (lang.IsEmpty())
             {
                 LangName = "en-US";

@@ -2539,6 +2539,8 @@ namespace quameVik.CoreCefSharp
             LogContext.Log("Cache Path:" + md5_cache);
             _webView2Environment =
                 await WebViewEnvironManager.GetSharedEnvironmentAsync(edgeEnv, md5_cache);
+            if (!_preInitializeStartUrl.IsEmpty())
+                await InitializeAsync(_preInitializeStartUrl);
         }
 
         internal void InitializeCoreWebView2Setting()

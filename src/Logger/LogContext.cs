@@ -27,7 +27,7 @@ namespace quameVik.CoreCefSharp.Logger
         }
 
         /// <param name="bIsEncrypt">encrypts the message before it is written</param>
-        public static void Log(string msg, string funcName, bool bIsEncrypt = false)
+        public static void Log(string msg, string funcName = "", bool bIsEncrypt = false)
         {
             string content = string.Intern(msg);
             if (bIsEncrypt)
