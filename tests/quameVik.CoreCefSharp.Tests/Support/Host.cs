@@ -8,6 +8,8 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
+using quameVik.CoreCefSharp.Logger;
+
 ////////////////////////////////////////////////////////////////////////////////
 namespace quameVik.CoreCefSharp.Tests.Support
 {
@@ -33,9 +35,10 @@ namespace quameVik.CoreCefSharp.Tests.Support
         /// <summary>
         /// Waits for the first load to end when a url is given
         /// </summary>
-        internal static async Task<Host> Open(string url, Action<CefWebBrowser> setup = null, string cachePath = "", Form form = null)
+        internal static async Task<Host> Open(string url, Action<CefWebBrowser> setup = null, string cachePath = "", Form form = null, bool settings = true)
         {
-            Settings();
+            if (settings)
+                Settings();
             var host = new Host { Form = form ?? new Form(), Browser = new CefWebBrowser(url, 640, 480, cachePath) };
             var browser = host.Browser;
             browser.Navigating += (s, e) => host.Events.Add("Navigating " + e.Url);
@@ -46,10 +49,13 @@ namespace quameVik.CoreCefSharp.Tests.Support
             host.Form.Size = new System.Drawing.Size(700, 560);
             host.Form.Controls.Add(browser);
             host.Form.Show();
-            await Ui.Until(() => host.Core != null);
-            if (!string.IsNullOrEmpty(url))
-                await host.Until("Navigated", "NavigateError");
+            await Ui.Until(() => host.Core != null && (string.IsNullOrEmpty(url) || host.Count("Navigated") + host.Count("NavigateError") > 0));
             return host;
+        }
+
+        internal static string DayLog(string logFolder)
+        {
+            return Path.Combine(logFolder, $"Webview2.{DateTime.Now.ConvertToEast8Time():yyyyMMdd}.log");
         }
 
         internal int Count(string name)
