@@ -71,7 +71,7 @@ namespace quameVik.CoreCefSharp.Tests.Support
                     var part = new byte[ReportSize / 2];
                     response.OutputStream.Write(part, 0, part.Length);
                     response.OutputStream.Flush();
-                    Thread.Sleep(500);
+                    Thread.Sleep(3000);
                     response.OutputStream.Write(part, 0, part.Length);
                 }
                 else

@@ -20,6 +20,8 @@ namespace quameVik.CoreCefSharp.Tests.Support
 
         private static SynchronizationContext Start()
         {
+            // each Navigate holds a pool thread until its load ends; Mono's pool starts with one per core
+            ThreadPool.SetMinThreads(16, 16);
             SynchronizationContext context = null;
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
