@@ -700,7 +700,7 @@ namespace quameVik.CoreCefSharp
         private void OnCustomItemSelectedMenuItem(object sender, object e)
         {
             var desiredNode = (CoreWebView2ContextMenuItem)sender;
-            var kp = _menuMethods[desiredNode.CommandId];
+            _menuMethods.TryGetValue(desiredNode.CommandId, out var kp);
             if (kp.Value != null)
                 MenuObjectRepository.TryCallMethodAsync(kp.Key, kp.Value);
         }
