@@ -17,9 +17,7 @@ namespace quameVik.CoreCefSharp.Tests
         [Fact]
         public Task ControlInFormLoadsLocalPageWithEventsInOrder() => Ui.Run(async () =>
         {
-            var page = Path.Combine(Host.Root, "hosting.html");
-            Directory.CreateDirectory(Host.Root);
-            File.WriteAllText(page, "<html><body>hosting</body></html>");
+            var page = Host.Page("hosting.html", "<html><body>hosting</body></html>");
             var order = new System.Collections.Generic.List<string>();
             var completed = 0;
             var loadingImage = false;

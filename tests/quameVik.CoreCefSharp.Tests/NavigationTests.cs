@@ -30,8 +30,7 @@ namespace quameVik.CoreCefSharp.Tests
                 Assert.True(host.Browser.CanGoBack);
                 Assert.False(host.Browser.CanGoForward);
 
-                var file = Path.Combine(Host.Root, "navigate.html");
-                File.WriteAllText(file, "<html><body>file</body></html>");
+                var file = Host.Page("navigate.html", "<html><body>file</body></html>");
                 host.Browser.Navigate(file);
                 await host.Until("Navigated");
                 Assert.Equal("Navigated " + new Uri(file).AbsoluteUri, host.Events.Last());

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -18,9 +17,7 @@ namespace quameVik.CoreCefSharp.Tests
         [Fact]
         public Task FramesOfProtocolsBecomeMessagesAndPageLoadedConnects() => Ui.Run(async () =>
         {
-            var page = Path.Combine(Host.Root, "frames.html");
-            Directory.CreateDirectory(Host.Root);
-            File.WriteAllText(page, "<html><body>" +
+            var page = Host.Page("frames.html", "<html><body>" +
                 "<iframe src=\"airdroid://triggerPageLoaded?isInit=0&count=3&ratio=1.5&link=http%3A%2F%2Fexample.com%2Fa%3Fb%3D1&name=x%20y\"></iframe>" +
                 "<iframe src=\"weixin://dl/chat\"></iframe><iframe src=\"welmero://open\"></iframe></body></html>");
             var messages = new List<string>();

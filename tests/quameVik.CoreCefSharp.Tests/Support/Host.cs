@@ -53,6 +53,17 @@ namespace quameVik.CoreCefSharp.Tests.Support
             return host;
         }
 
+        /// <summary>
+        /// A local page written under the tests' folder
+        /// </summary>
+        internal static string Page(string name, string html)
+        {
+            var page = Path.Combine(Root, name);
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(page, html);
+            return page;
+        }
+
         internal static string DayLog(string logFolder)
         {
             return Path.Combine(logFolder, $"Webview2.{DateTime.Now.ConvertToEast8Time():yyyyMMdd}.log");
