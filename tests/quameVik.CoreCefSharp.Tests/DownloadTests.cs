@@ -22,6 +22,8 @@ namespace quameVik.CoreCefSharp.Tests
             var browserFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             var existing = Path.Combine(browserFolder, "report.txt");
             Directory.CreateDirectory(browserFolder);
+            foreach (var left in Directory.GetFiles(browserFolder, "report*.txt"))
+                File.Delete(left);
             File.WriteAllText(existing, "kept");
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);

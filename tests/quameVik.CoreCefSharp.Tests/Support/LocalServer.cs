@@ -9,7 +9,7 @@ using System.Threading;
 namespace quameVik.CoreCefSharp.Tests.Support
 {
     /// <summary>
-    /// Pages on 127.0.0.1: /a and /b, /missing (404), /report.txt (an attachment sent in two parts)
+    /// Pages on 127.0.0.1: /a and /b, /missing (404), /report.txt (an attachment sent in two parts, repeats answered a second late)
     /// </summary>
     internal sealed class LocalServer : IDisposable
     {
@@ -66,12 +66,15 @@ namespace quameVik.CoreCefSharp.Tests.Support
             {
                 if (path == "/report.txt")
                 {
+                    // a repeat starts once the first download has surely reported progress
+                    if (Requests(path) > 1)
+                        Thread.Sleep(1000);
                     response.AddHeader("Content-Disposition", "attachment; filename=report.txt");
                     response.ContentLength64 = ReportSize;
                     var part = new byte[ReportSize / 2];
                     response.OutputStream.Write(part, 0, part.Length);
                     response.OutputStream.Flush();
-                    Thread.Sleep(3000);
+                    Thread.Sleep(4000);
                     response.OutputStream.Write(part, 0, part.Length);
                 }
                 else
