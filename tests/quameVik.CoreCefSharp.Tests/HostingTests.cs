@@ -1,11 +1,11 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using quameVik.CoreCefSharp.Tests.Support;
-
 using quameVik.CoreCefSharp.Extension;
+using quameVik.CoreCefSharp.Tests.Support;
 
 using Xunit;
 
@@ -18,7 +18,7 @@ namespace quameVik.CoreCefSharp.Tests
         public Task ControlInFormLoadsLocalPageWithEventsInOrder() => Ui.Run(async () =>
         {
             var page = Host.Page("hosting.html", "<html><body>hosting</body></html>");
-            var order = new System.Collections.Generic.List<string>();
+            var order = new List<string>();
             var completed = 0;
             var loadingImage = false;
             using (var host = await Host.Open(page, b =>
