@@ -48,7 +48,7 @@ namespace quameVik.CoreCefSharp.Tests
 
                 Assert.Equal(3, host.Count("NavigateError"));
                 Assert.All(host.Events.Where(e => e.StartsWith("NavigateError")),
-                    e => Assert.Equal("NavigateError " + (int)CefErrorCode.ConnectionFailed, e));
+                    e => Assert.Equal("NavigateError " + (int)CefErrorCode.ConnectionFailed + " " + refused, e));
                 Assert.Equal(0, host.Count("Navigated"));
             }
         });

@@ -195,7 +195,7 @@ namespace Microsoft.Web.WebView2.Core
 
             var scheme = SchemePrefix.Match(uri).Value.ToLowerInvariant();
             if (redirects > MaxRedirects)
-                Fail(id, WebError.RedirectFailed, 0);
+                Fail(id, uri, historyIndex, WebError.RedirectFailed, 0);
             else if (html != null || uri.Equals("about:blank", StringComparison.OrdinalIgnoreCase))
                 Commit(uri, html ?? string.Empty, historyIndex, 0);
             else if (scheme == "file:")
@@ -214,7 +214,7 @@ namespace Microsoft.Web.WebView2.Core
             else if (scheme == "http:" || scheme == "https:")
                 Task.Run(() => Fetch(id, uri, historyIndex, redirects));
             else
-                Fail(id, WebError.Unknown, 0);
+                Fail(id, uri, historyIndex, WebError.Unknown, 0);
         }
 
         /// <summary>Runs on a background thread: one request, its outcome posted to the UI thread.</summary>
@@ -242,7 +242,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             if (response == null)
             {
-                Post(() => Fail(id, error, 0));
+                Post(() => Fail(id, uri, historyIndex, error, 0));
                 return;
             }
 
@@ -295,7 +295,7 @@ namespace Microsoft.Web.WebView2.Core
             if (redirect != null)
                 Begin(id, redirect, null, historyIndex, redirects);
             else if (html == null)
-                Fail(id, error, httpStatusCode);
+                Fail(id, uri, historyIndex, error, httpStatusCode);
             else
                 Commit(uri, html, historyIndex, httpStatusCode);
         }
@@ -304,26 +304,11 @@ namespace Microsoft.Web.WebView2.Core
         {
             _activeNavigationId = 0;
             _activeRequest = null;
-            Source = uri;
-            var entry = new KeyValuePair<string, string>(uri,
-                uri.Equals("about:blank", StringComparison.OrdinalIgnoreCase) ? html : null);
-            if (historyIndex == null)
-            {
-                _history.RemoveRange(_historyIndex + 1, _history.Count - _historyIndex - 1);
-                _history.Add(entry);
-                _historyIndex = _history.Count - 1;
-            }
-            else
-            {
-                _historyIndex = historyIndex.Value;
-                if (_historyIndex >= 0)
-                    _history[_historyIndex] = entry;
-            }
+            Enter(uri, html, historyIndex);
 
             ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs());
             DOMContentLoaded?.Invoke(this, new CoreWebView2DOMContentLoadedEventArgs());
 
-            _frameSources.Clear();
             foreach (Match match in IframeSource.Matches(html))
             {
                 var source = WebUtility.HtmlDecode(match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value);
@@ -343,13 +328,36 @@ namespace Microsoft.Web.WebView2.Core
             RaiseCompleted(httpStatusCode < 400, WebError.Unknown, httpStatusCode);
         }
 
-        private void Fail(ulong id, WebError status, int httpStatusCode)
+        /// <summary>Like the runtime's error page, a failed main-frame navigation commits the failed uri.</summary>
+        private void Fail(ulong id, string uri, int? historyIndex, WebError status, int httpStatusCode)
         {
             if (_activeNavigationId != id)
                 return;
             _activeNavigationId = 0;
             _activeRequest = null;
+            Enter(uri, null, historyIndex);
             RaiseCompleted(false, status, httpStatusCode);
+        }
+
+        /// <summary>Makes the uri the Source and the current history entry; its frames are gone.</summary>
+        private void Enter(string uri, string html, int? historyIndex)
+        {
+            Source = uri;
+            var entry = new KeyValuePair<string, string>(uri,
+                uri.Equals("about:blank", StringComparison.OrdinalIgnoreCase) ? html : null);
+            if (historyIndex == null)
+            {
+                _history.RemoveRange(_historyIndex + 1, _history.Count - _historyIndex - 1);
+                _history.Add(entry);
+                _historyIndex = _history.Count - 1;
+            }
+            else
+            {
+                _historyIndex = historyIndex.Value;
+                if (_historyIndex >= 0)
+                    _history[_historyIndex] = entry;
+            }
+            _frameSources.Clear();
         }
 
         private void RaiseCompleted(bool isSuccess, WebError status, int httpStatusCode)

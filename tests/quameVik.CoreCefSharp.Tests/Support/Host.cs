@@ -44,7 +44,7 @@ namespace quameVik.CoreCefSharp.Tests.Support
             browser.Navigating += (s, e) => host.Events.Add("Navigating " + e.Url);
             browser.LoadingStateChanged += (s, e) => host.Events.Add("LoadingStateChanged " + e.IsLoading);
             browser.Navigated += (s, e) => host.Events.Add("Navigated " + e.Url);
-            browser.NavigateError += (s, e) => host.Events.Add("NavigateError " + (int)e.ErrorCode);
+            browser.NavigateError += (s, e) => host.Events.Add("NavigateError " + (int)e.ErrorCode + " " + e.FailedUrl);
             setup?.Invoke(browser);
             host.Form.Size = new System.Drawing.Size(700, 560);
             host.Form.Controls.Add(browser);
