@@ -214,7 +214,7 @@ namespace Microsoft.Web.WebView2.Core
             else if (scheme == "http:" || scheme == "https:")
                 Task.Run(() => Fetch(id, uri, historyIndex, redirects));
             else
-                Fail(id, uri, historyIndex, WebError.Unknown, 0);
+                Fail(id, null, historyIndex, WebError.Unknown, 0);
         }
 
         /// <summary>Runs on a background thread: one request, its outcome posted to the UI thread.</summary>
@@ -328,14 +328,18 @@ namespace Microsoft.Web.WebView2.Core
             RaiseCompleted(httpStatusCode < 400, WebError.Unknown, httpStatusCode);
         }
 
-        /// <summary>Like the runtime's error page, a failed main-frame navigation commits the failed uri.</summary>
+        /// <summary>
+        /// Like the runtime's error page, a failed main-frame navigation commits the failed uri;
+        /// a scheme handed to the system (uri null) shows no page.
+        /// </summary>
         private void Fail(ulong id, string uri, int? historyIndex, WebError status, int httpStatusCode)
         {
             if (_activeNavigationId != id)
                 return;
             _activeNavigationId = 0;
             _activeRequest = null;
-            Enter(uri, null, historyIndex);
+            if (uri != null)
+                Enter(uri, null, historyIndex);
             RaiseCompleted(false, status, httpStatusCode);
         }
 
