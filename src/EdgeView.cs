@@ -209,7 +209,7 @@ namespace quameVik.CoreCefSharp
 
         public WebBrowserNavigatingEventArgs(Uri url, string targetFrameName) : base(url.AbsoluteUri, false, false)
         {
-
+            TargetFrame = targetFrameName;
         }
 
         public WebBrowserNavigatingEventArgs(string url, bool canGoBack, bool canGoForward) : base(url, canGoBack, canGoForward)

@@ -31,7 +31,10 @@ namespace quameVik.CoreCefSharp
 
         public WebBrowserNavigateErrorEventArgs(string url, string frame, int statusCode, bool cancel) : base((CefErrorCode)statusCode, "", url)
         {
-
+            Url = url;
+            Frame = frame;
+            StatusCode = statusCode;
+            Cancel = cancel;
         }
     }
 

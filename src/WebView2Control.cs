@@ -31,6 +31,7 @@ namespace quameVik.CoreCefSharp
         #region Variables
 
         private bool _isPowerChanged = false;
+        private PowerModeChangedEventHandler _powerModeChanged;
         private const int CNST_SIZE = 16;
         private PictureBox _picLoading;
         private bool _IsParentForm = false;
@@ -50,10 +51,11 @@ namespace quameVik.CoreCefSharp
         private readonly AutoResetEvent _webView2AsyncWait;
         private CoreWebView2Environment _webView2Environment;
         private Dictionary<int, KeyValuePair<string, object>> _menuMethods;
-        private static Dictionary<string, int> _historyPosition;
+        private Dictionary<string, int> _historyPosition;
         private int _redirectCount = 0;
         private bool _isInitialized = false;
         private bool _isInitializing = false;
+        private string _documentUrlScriptId;
 
         private string _parentName = string.Empty;
 
@@ -361,6 +363,14 @@ namespace quameVik.CoreCefSharp
 
         private void OnNavigatedCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            try
+            {
+                _webView2AsyncWait?.Set();
+            }
+            catch
+            {
+            }
+
             if (_isDropFile)
                 return;
 
@@ -452,14 +462,6 @@ namespace quameVik.CoreCefSharp
                     ReloadWebView2(errMessage);
                     _errRetry += 1;
                 }
-            }
-
-            try
-            {
-                _webView2AsyncWait?.Set();
-            }
-            catch
-            {
             }
         }
 
@@ -797,28 +799,27 @@ namespace quameVik.CoreCefSharp
         private void DownloadOperation_BytesReceivedChanged(object sender, object e)
         {
             var op = (CoreWebView2DownloadOperation)sender;
-            var progress = 100 * op.BytesReceived / (long)op.TotalBytesToReceive;
-            using (var args = new DownloadEventArgs(op.BytesReceived, (long)op.TotalBytesToReceive, op.ResultFilePath, _downloadFilepath, op.Uri))
+            var total = (long)(op.TotalBytesToReceive ?? 0);
+            var progress = total > 0 ? 100 * op.BytesReceived / total : 0;
+            var args = new DownloadEventArgs(op.BytesReceived, total, op.ResultFilePath, _downloadFilepath, op.Uri);
+            if (progress == 100)
             {
-                if (progress == 100)
+                MoveFileWithThread(op.ResultFilePath, _downloadFilepath, success =>
                 {
-                    MoveFileWithThread(op.ResultFilePath, _downloadFilepath, success =>
+                    if (!success)
                     {
-                        if (!success)
-                        {
-                            args.BytesReceived = -1L;
-                            args.TotalBytesToReceive = -1L;
-                        }
-                        //通知外部应用下载完成
-                        EdgeView.UITaskFactory?.StartNew(() => { DownloadHandler?.Invoke(this, args); });
-                    });
-                    _startingDownload = false;
-                }
-                else
-                {
-                    _startingDownload = true;
-                    EdgeView.UITaskFactory?.StartNew(() => { DownloadHandler?.Invoke(this, args); });
-                }
+                        args.BytesReceived = -1L;
+                        args.TotalBytesToReceive = -1L;
+                    }
+                    //通知外部应用下载完成
+                    EdgeView.UITaskFactory?.StartNew(() => { using (args) DownloadHandler?.Invoke(this, args); });
+                });
+                _startingDownload = false;
+            }
+            else
+            {
+                _startingDownload = true;
+                EdgeView.UITaskFactory?.StartNew(() => { using (args) DownloadHandler?.Invoke(this, args); });
             }
         }
 
@@ -1028,7 +1029,7 @@ namespace quameVik.CoreCefSharp
                 BodySize = new Size(width, height);
             }
 
-            var parentName = Parent.Parent != null ? Parent.Parent.Name : Parent.Name;
+            var parentName = Parent?.Parent != null ? Parent.Parent.Name : Parent?.Name;
             LogContext.Log($"Parent:{parentType?.BaseType.FullName}, Parent Bound:{Parent?.Bounds}, " +
                            $"BaseType.Name:{btName}, Size:{Size}, WebView2 Size:{_webView?.Size}," +
                            $"BodySize:{BodySize}, Parent (.Parent) Name:{parentName}\t" +
@@ -1037,7 +1038,7 @@ namespace quameVik.CoreCefSharp
             if (_parentName.IsEmpty() || !_parentName.EqualsIgnoreCase(parentName))
             {
                 RefreshExtra();
-                _parentName = Parent.Parent != null ? Parent.Parent.Name : Parent.Name;
+                _parentName = Parent?.Parent != null ? Parent.Parent.Name : Parent?.Name;
             }
         }
 
@@ -1056,7 +1057,7 @@ namespace quameVik.CoreCefSharp
         public void Forward()
         {
             _scrollBack = false;
-            var uri = string.Intern(_webView?.Source?.AbsoluteUri);
+            var uri = string.Intern(_webView?.Source?.AbsoluteUri ?? "");
             AddPositionToHistory(uri, 0);
             if (_webView?.CanGoForward == true)
                 _webView?.GoForward();
@@ -1143,7 +1144,7 @@ namespace quameVik.CoreCefSharp
         public void Reload()
         {
             _scrollBack = false;
-            var uri = string.Intern(_webView?.Source?.AbsoluteUri);
+            var uri = string.Intern(_webView?.Source?.AbsoluteUri ?? "");
             AddPositionToHistory(uri, 0);
             _coreWeb?.Reload();
         }
@@ -1206,7 +1207,8 @@ namespace quameVik.CoreCefSharp
         public async void ClearWebView2(DateTime startTime, DateTime endTime)
         {
             var options = CoreWebView2BrowsingDataKinds.AllProfile;
-            await _coreWeb?.Profile.ClearBrowsingDataAsync(options, startTime, endTime);
+            if (_coreWeb != null)
+                await _coreWeb.Profile.ClearBrowsingDataAsync(options, startTime, endTime);
         }
         public void ExecuteImageScript()
         {
@@ -1352,7 +1354,7 @@ namespace quameVik.CoreCefSharp
                     break;
             }
 
-            if (!js.IsEmpty())
+            if (!js.IsEmpty() && _coreWeb != null)
             {
                 _webView.Invoke(new MethodInvoker(async () =>
                 {
@@ -1567,6 +1569,7 @@ namespace quameVik.CoreCefSharp
 
         protected override void Dispose(bool disposing)
         {
+            SystemEvents.PowerModeChanged -= _powerModeChanged;
             if (!CefSharpSetting.IsInitialized)
                 return;
 
@@ -2123,7 +2126,7 @@ namespace quameVik.CoreCefSharp
                 InitializeCoreWebEvents();
                 CreateCustomContextMenu();
                 _coreWeb.Settings.IsWebMessageEnabled = true;
-                await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome.webview.postMessage(window.document.URL);");
+                _documentUrlScriptId = await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome.webview.postMessage(window.document.URL);");
 
                 LogContext.Log("Successful initialization!", nameof(InitializeAsync));
             }
@@ -2167,7 +2170,9 @@ namespace quameVik.CoreCefSharp
 
         private async void ExecuteHtmlBody(string script)
         {
-            var result = await _coreWeb?.ExecuteScriptAsync(script);
+            if (_coreWeb == null)
+                return;
+            var result = await _coreWeb.ExecuteScriptAsync(script);
             if (!result.IsEmpty())
             {
                 try
@@ -2431,25 +2436,20 @@ namespace quameVik.CoreCefSharp
             var edgeEnv = string.Join(" ", new[]
             {
                 $"--lang={langName}",
-                "--allow-file-access-from-files",
                 "--allow-insecure-localhost",
-                "--allow-running-insecure-content",
                 "--aggressive-cache-discard",
-                "--disable-web-security",
                 "--disable-breakpad",
                 "--disable-blink-features=AutomationControlled",
                 "--disable-dev-shm-usage",
                 "--disable-extensions",
                 "--disable-plugins",
                 "--disable-default-apps",
-                "--disable-features=IsolateOrigins",
                 "--disable-sync",
                 "--disable-component-update",
                 "--disable-background-timer-throttling",
                 "--disable-background-networking",
                 "--disable-direct-composition-layers",
                 "--disable-renderer-backgrounding",
-                "--disable-site-isolation-trials",
                 "--disable-software-rasterizer",
                 "--disable-features=TranslateUI",
                 "--disable-features=AutofillServerCommunication",
@@ -2490,7 +2490,6 @@ namespace quameVik.CoreCefSharp
                 "--js-flags=\"--max-old-space-size=4096\"",
                 "--num-raster-threads=4",
                 "--no-startup-window",
-                "--no-sandbox",
                 "--process-per-site",
                 "--thread-priority=high",
                 "--use-system-proxy-resolver --winhttp-proxy-resolver",
@@ -2712,7 +2711,7 @@ namespace quameVik.CoreCefSharp
             {
                 try
                 {
-                    _coreWeb.RemoveScriptToExecuteOnDocumentCreated("window.chrome.webview.postMessage(window.document.URL);");
+                    _coreWeb.RemoveScriptToExecuteOnDocumentCreated(_documentUrlScriptId);
                     _coreWeb.ContentLoading -= OnContentLoading;
                     _coreWeb.DOMContentLoaded -= OnDOMContentLoaded;
                     _coreWeb.WebMessageReceived -= OnReceivedMessage;
@@ -2745,7 +2744,7 @@ namespace quameVik.CoreCefSharp
 
         private void SetupPowerMonitoring()
         {
-            SystemEvents.PowerModeChanged += (s, e) =>
+            SystemEvents.PowerModeChanged += _powerModeChanged = (s, e) =>
             {
                 if (!AllowPowerSleep)
                 {
@@ -2782,7 +2781,7 @@ namespace quameVik.CoreCefSharp
                         timer.Start();
                     }
                 }
-                else
+                else if (e.Mode == PowerModes.Suspend)
                 {
                     _coreWeb?.TrySuspendAsync();
                     _coreWeb?.Stop();

@@ -29,6 +29,15 @@ namespace quameVik.CoreCefSharp
                     var browserFolder = CefSharpSetting.IsWin7 ? CefSharpSetting.BrowserExecutableFolder : null;
                     environment = CoreWebView2Environment.CreateAsync(browserFolder, userDataFolder, options);
                     _environments.Add(userDataFolder, environment);
+                    // a failed creation is not kept, so the next control of that folder tries again
+                    environment.ContinueWith(t =>
+                    {
+                        lock (_lock)
+                        {
+                            if (_environments.TryGetValue(userDataFolder, out var cached) && cached == t)
+                                _environments.Remove(userDataFolder);
+                        }
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                 }
                 return environment;
             }

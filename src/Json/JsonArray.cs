@@ -11,6 +11,8 @@ namespace quameVik.CoreCefSharp.Json
     {
         private readonly JArray _token;
 
+        internal JArray Token => _token;
+
         internal JsonArray(JArray token)
         {
             _token = token;

@@ -20,7 +20,14 @@ namespace quameVik.CoreCefSharp.Json
 
         public void Add(string key, object value)
         {
-            Token[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
+            if (value is JsonObject json)
+                Token[key] = json.Token;
+            else if (value is JsonArray array)
+                Token[key] = array.Token;
+            else if (value is JsonString text)
+                Token[key] = text.Value;
+            else
+                Token[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
         }
 
         IEnumerator IEnumerable.GetEnumerator()

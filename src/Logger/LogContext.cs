@@ -64,7 +64,7 @@ namespace quameVik.CoreCefSharp.Logger
                 {
                     DateTime dt = DateTime.Now;
                     string filename = string.Intern($@"{CefSharpSetting.LogFolder}\Webview2.{dt.ConvertToEast8Time():yyyyMMdd}.log");
-                    if (!_log_file_name.EqualsIgnoreCase(filename))
+                    if (!_log_file_name.ContainIgnoreCase($"{dt.ConvertToEast8Time():yyyyMMdd}"))
                     {
                         Close();
                         _log_file_name = filename;
@@ -116,27 +116,30 @@ namespace quameVik.CoreCefSharp.Logger
 
         public static void Close()
         {
-            try
+            lock (_lock)
             {
-                if (_writer == null)
+                try
                 {
-                    _writer = new FileStream(_log_file_name, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                    if (_writer == null)
+                    {
+                        _writer = new FileStream(_log_file_name, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                    }
+                    string content = "End to write log on " + GetTimiZoneString() + "\r\n";
+                    UTF8Encoding uTF8 = new UTF8Encoding(true);
+                    byte[] array = uTF8.GetBytes(content);
+                    _writer?.Write(array, 0, array.Length);
+                    _writer?.Flush();
+
+                    array = null;
+                    _writer.Close();
+                    _writer = null;
                 }
-                string content = "End to write log on " + GetTimiZoneString() + "\r\n";
-                UTF8Encoding uTF8 = new UTF8Encoding(true);
-                byte[] array = uTF8.GetBytes(content);
-                _writer?.Write(array, 0, array.Length);
-                _writer?.Flush();
+                catch
+                {
 
-                array = null;
-                _writer.Close();
-                _writer = null;
+                }
+                _IsDisposed = false;
             }
-            catch
-            {
-
-            }
-            _IsDisposed = false;
         }
 
         internal static void SetLogFileName(string fileName)

@@ -86,6 +86,8 @@ namespace quameVik.CoreCefSharp.Tests
                 Assert.Equal(1.0, host.View.ZoomFactor);
                 browser.Visible = false;
                 Assert.False(host.View.Visible);
+                host.Form.Controls.Remove(browser);
+                host.Form.Controls.Add(browser);
             }
         });
 
@@ -93,6 +95,8 @@ namespace quameVik.CoreCefSharp.Tests
         public Task BrowserDataIsClearedAndDisposeReleasesBrowser() => Ui.Run(async () =>
         {
             var host = await Host.Open("about:blank");
+            using (var idle = new CefWebBrowser("", 300, 200))
+                Assert.Empty(Ui.Unhandled(() => idle.ClearWebView2(DateTime.Now.AddDays(-1), DateTime.Now)));
             var core = host.Core;
             var view = host.View;
             host.Browser.ClearWebView2(DateTime.Now.AddDays(-1), DateTime.Now);

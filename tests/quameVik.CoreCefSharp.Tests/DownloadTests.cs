@@ -45,12 +45,17 @@ namespace quameVik.CoreCefSharp.Tests
                     Assert.Equal("kept", File.ReadAllText(existing));
                     Assert.Equal(3, server.Requests("/report.txt"));
                     Assert.False(File.Exists(Path.Combine(browserFolder, "report(2).txt")));
+
+                    host.Browser.Navigate(server.Url + "stream.txt");
+                    await Ui.Until(() => progress.Any(p => p.Url.EndsWith("/stream.txt") && p.BytesReceived == 1024 && p.TotalBytesToReceive == 0));
                 }
             }
             finally
             {
                 CefSharpSetting.DownloadFilePath = string.Empty;
                 File.Delete(existing);
+                foreach (var left in Directory.GetFiles(browserFolder, "stream*.txt"))
+                    File.Delete(left);
             }
         });
     }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 using quameVik.CoreCefSharp.Tests.Support;
@@ -34,6 +35,11 @@ namespace quameVik.CoreCefSharp.Tests
                 host.Browser.Navigate(file);
                 await host.Until("Navigated");
                 Assert.Equal("Navigated " + new Uri(file).AbsoluteUri, host.Events.Last());
+
+                var idle = FreeThreads();
+                host.Browser.Navigate("weixin://dl/chat");
+                await host.Until("Navigating");
+                await Ui.Until(() => FreeThreads() >= idle, 3000);
             }
         });
 
@@ -113,6 +119,12 @@ namespace quameVik.CoreCefSharp.Tests
                 Assert.Equal("window.scrollTo({top: 120, behavior: 'smooth'});", host.Core.Scripts.Last());
             }
         });
+
+        private static int FreeThreads()
+        {
+            ThreadPool.GetAvailableThreads(out var free, out _);
+            return free;
+        }
 
         private static Process Start(string folder, string arguments)
         {

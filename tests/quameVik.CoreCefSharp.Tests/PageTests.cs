@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
+using quameVik.CoreCefSharp.Extension;
+using quameVik.CoreCefSharp.Json;
 using quameVik.CoreCefSharp.Tests.Support;
 
 using Xunit;
@@ -34,6 +36,18 @@ namespace quameVik.CoreCefSharp.Tests
                 Assert.True(host.Browser.IsConnected);
             }
         });
+
+        [Fact]
+        public void JsonObjectWritesNestedObjectsArraysAndStringsAsJson()
+        {
+            var parsed = JsonParser.ParseString("{\"o\":{\"a\":1},\"l\":[\"x\",{\"b\":2}]}");
+            parsed.ConvertJsonValue<JsonObject>("o", out var inner);
+            parsed.ConvertJsonValue<JsonArray>("l", out var list);
+
+            var json = new JsonObject { { "o", inner }, { "l", list }, { "s", list.First() } };
+
+            Assert.Equal("{\"o\":{\"a\":1},\"l\":[\"x\",{\"b\":2}],\"s\":\"x\"}", JsonParser.SaveString(json));
+        }
 
         [Fact]
         public Task WebMessagesRaiseMouseDragDoubleClickAndFileEvents() => Ui.Run(async () =>

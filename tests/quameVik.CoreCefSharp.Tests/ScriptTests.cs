@@ -81,6 +81,13 @@ namespace quameVik.CoreCefSharp.Tests
                 Assert.Contains("getElementsByClassName('user\\u0027s'); if (elm) { elm[0].value = 'say \\\"hi\\\"';", setters[1]);
                 Assert.Contains("elm[0].innerText = 'a\\\\b';", setters[2]);
             }
+
+            using (var idle = new CefWebBrowser("", 300, 200))
+                Assert.Empty(Ui.Unhandled(() =>
+                {
+                    idle.GetInputElemByTagName();
+                    idle.InjectElementScript();
+                }));
         });
     }
 }

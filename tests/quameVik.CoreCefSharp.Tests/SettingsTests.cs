@@ -29,6 +29,8 @@ namespace quameVik.CoreCefSharp.Tests
         public Task InitializedSettingsMakesLogFolderCleansOldCachesAndTakesLanguage() => Ui.Run(async () =>
         {
             var root = Path.Combine(Host.Root, "settings");
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
             var logFolder = Path.Combine(root, "CefSharp");
             Directory.CreateDirectory(logFolder);
             var oldLog = Path.Combine(logFolder, "WebView2.20000101.log");
@@ -45,10 +47,14 @@ namespace quameVik.CoreCefSharp.Tests
             Assert.False(Directory.Exists(oldCache.FullName));
             Assert.True(Directory.Exists(newCache.FullName));
             Assert.Contains("Microsoft EdgeWebView2:120.0.0.0", File.ReadAllText(Host.DayLog(logFolder)));
+            Assert.Single(Directory.GetFiles(logFolder, "*.log"));
             using (var host = await Host.Open("about:blank", cachePath: "settings-language", settings: false))
             {
                 Assert.Equal("fr-FR", host.Core.Environment.Options.Language);
-                Assert.Contains("--lang=fr-FR", host.Core.Environment.Options.AdditionalBrowserArguments);
+                var arguments = host.Core.Environment.Options.AdditionalBrowserArguments;
+                Assert.Contains("--lang=fr-FR", arguments);
+                Assert.All(new[] { "--disable-web-security", "--allow-file-access-from-files", "--allow-running-insecure-content", "--no-sandbox", "--disable-site-isolation-trials", "IsolateOrigins" },
+                    flag => Assert.DoesNotContain(flag, arguments));
             }
         });
 

@@ -66,7 +66,7 @@ namespace quameVik.CoreCefSharp.Tests.Support
 
         internal static string DayLog(string logFolder)
         {
-            return Path.Combine(logFolder, $"Webview2.{DateTime.Now.ConvertToEast8Time():yyyyMMdd}.log");
+            return Path.Combine(logFolder, $"WebView2.{DateTime.Now.ConvertToEast8Time():yyyyMMdd}.log");
         }
 
         internal int Count(string name)

@@ -9,7 +9,7 @@ using System.Threading;
 namespace quameVik.CoreCefSharp.Tests.Support
 {
     /// <summary>
-    /// Pages on 127.0.0.1: /a and /b, /missing (404), /report.txt (an attachment sent in two parts, repeats answered a second late)
+    /// Pages on 127.0.0.1: /a and /b, /missing (404), /report.txt (an attachment sent in two parts, repeats answered a second late), /stream.txt (an attachment of unknown length)
     /// </summary>
     internal sealed class LocalServer : IDisposable
     {
@@ -76,6 +76,12 @@ namespace quameVik.CoreCefSharp.Tests.Support
                     response.OutputStream.Flush();
                     Thread.Sleep(4000);
                     response.OutputStream.Write(part, 0, part.Length);
+                }
+                else if (path == "/stream.txt")
+                {
+                    response.AddHeader("Content-Disposition", "attachment; filename=stream.txt");
+                    response.SendChunked = true;
+                    response.OutputStream.Write(new byte[1024], 0, 1024);
                 }
                 else
                 {

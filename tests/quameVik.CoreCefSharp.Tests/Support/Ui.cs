@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -61,6 +62,42 @@ namespace quameVik.CoreCefSharp.Tests.Support
             if (await Task.WhenAny(done.Task, Task.Delay(60000)) != done.Task)
                 throw new TimeoutException("The test's body did not end");
             await done.Task;
+        }
+
+        /// <summary>
+        /// Runs the action under a context that keeps what its async void methods throw
+        /// </summary>
+        internal static List<Exception> Unhandled(Action action)
+        {
+            var previous = SynchronizationContext.Current;
+            var context = new KeepingContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            return context.Errors;
+        }
+
+        private sealed class KeepingContext : SynchronizationContext
+        {
+            internal List<Exception> Errors { get; } = new List<Exception>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try
+                {
+                    d(state);
+                }
+                catch (Exception ex)
+                {
+                    Errors.Add(ex);
+                }
+            }
         }
 
         internal static async Task Until(Func<bool> condition, int timeout = 15000)
