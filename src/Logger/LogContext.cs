@@ -63,8 +63,9 @@ namespace quameVik.CoreCefSharp.Logger
                 lock (_lock)
                 {
                     DateTime dt = DateTime.Now;
-                    string filename = string.Intern($@"{CefSharpSetting.LogFolder}\Webview2.{dt.ConvertToEast8Time():yyyyMMdd}.log");
-                    if (!_log_file_name.ContainIgnoreCase($"{dt.ConvertToEast8Time():yyyyMMdd}"))
+                    string day = $"{dt.ConvertToEast8Time():yyyyMMdd}";
+                    string filename = string.Intern($@"{CefSharpSetting.LogFolder}\Webview2.{day}.log");
+                    if (!_log_file_name.ContainIgnoreCase(day))
                     {
                         Close();
                         _log_file_name = filename;
