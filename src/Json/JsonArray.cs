@@ -9,18 +9,16 @@ namespace quameVik.CoreCefSharp.Json
 {
     public class JsonArray : IEnumerable<object>
     {
-        private readonly JArray _token;
-
-        internal JArray Token => _token;
+        internal JArray Token { get; }
 
         internal JsonArray(JArray token)
         {
-            _token = token;
+            Token = token;
         }
 
         public IEnumerator<object> GetEnumerator()
         {
-            return _token.Select(JsonParser.Wrap).GetEnumerator();
+            return Token.Select(JsonParser.Wrap).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
