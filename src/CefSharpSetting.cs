@@ -246,15 +246,15 @@ namespace quameVik.CoreCefSharp
             return IsInitialized;
         }
 
-        static string GetLangName(string web2Verion)
+        static string GetLangName(string web2Version)
         {
             string locateLang;
             try
             {                
                 foreach (string path in new string[] { 
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\EdgeWebView\Application", web2Verion), 
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft\EdgeWebView\Application", web2Verion), 
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\EdgeWebView\Application", web2Verion)
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\EdgeWebView\Application", web2Version), 
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Microsoft\EdgeWebView\Application", web2Version), 
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\EdgeWebView\Application", web2Version)
                 })
                 {
                     if(File.Exists(Path.Combine(path, "msedgewebview2.exe")))

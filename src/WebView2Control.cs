@@ -41,7 +41,7 @@ namespace quameVik.CoreCefSharp
         internal CoreWebView2 _coreWeb;
         private int _errRetry = 0;
         private bool _isDisposed = false;
-        private bool _isAirdroidProtcol = false;
+        private bool _isAirdroidProtocol = false;
         internal bool _InitializedCoreWebView2 = false;
         private bool _enabledContextMenu = false;
         private bool _scrollBack = false;
@@ -351,7 +351,7 @@ namespace quameVik.CoreCefSharp
 
                 OnChangedProgress(0.1);
                 OnLoadingStateChanged(new LoadingStateChangedEventArgs(v.CanGoBack, v.CanGoForward, true));
-                _isAirdroidProtcol = e.Uri.StartsWithIgnoreCase("airdroid://") || e.Uri.StartsWithIgnoreCase("weixin://");
+                _isAirdroidProtocol = e.Uri.StartsWithIgnoreCase("airdroid://") || e.Uri.StartsWithIgnoreCase("weixin://");
                 if (!e.Uri.IsEmpty() && !e.Uri.EqualsIgnoreCase("about:blank") && !e.Uri.EqualsIgnoreCase("javascript:void(0);"))
                 {
                     OnNavigating(new WebNavigatingEventArgs(e.Uri, v.CanGoBack, v.CanGoForward));
@@ -388,7 +388,7 @@ namespace quameVik.CoreCefSharp
                 OnChangedProgress(1);
                 OnLoadingStateChanged(new LoadingStateChangedEventArgs(v.CanGoBack, v.CanGoForward,
                     false));
-                OnDocumentAvailabled(sender, null);
+                OnDocumentAvailable(sender, null);
                 OnNavigated(new WebNavigatedEventArgs(uri, v.CanGoBack,
                     v.CanGoForward, e.HttpStatusCode));
                 if (_scrollBack)
@@ -396,7 +396,7 @@ namespace quameVik.CoreCefSharp
             }
             else
             {
-                if (_isAirdroidProtcol)
+                if (_isAirdroidProtocol)
                     return;
 
                 var errType = CefErrorCode.None;
@@ -528,7 +528,7 @@ namespace quameVik.CoreCefSharp
             LogContext.Log("Control Name:" + Name + ", Url=" + e.Uri);
         }
 
-        private void OnFrameNavigationCompeled(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        private void OnFrameNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             if (_isDropFile)
                 return;
@@ -724,7 +724,7 @@ namespace quameVik.CoreCefSharp
             }
         }
 
-        private void OnWebResourceResponsedReceived(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
+        private void OnWebResourceResponseReceived(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
         {
             var response = e.Response;
             if (response == null) return;
@@ -847,7 +847,7 @@ namespace quameVik.CoreCefSharp
             EdgeView.UITaskFactory?.StartNew(() => { ChangedProgress?.Invoke(this, progress); });
         }
 
-        private void OnDocumentAvailabled(object sender, EventArgs e)
+        private void OnDocumentAvailable(object sender, EventArgs e)
         {
             EdgeView.UITaskFactory?.StartNew(() => { OnDocumentAvailableMainFrame?.Invoke(sender, e); });
         }
@@ -2661,13 +2661,13 @@ namespace quameVik.CoreCefSharp
             _coreWeb.DOMContentLoaded += OnDOMContentLoaded;
             _coreWeb.WebMessageReceived += OnReceivedMessage;
             _coreWeb.FrameNavigationStarting += OnFrameNavigationStarting;
-            _coreWeb.FrameNavigationCompleted += OnFrameNavigationCompeled;
+            _coreWeb.FrameNavigationCompleted += OnFrameNavigationCompleted;
             _coreWeb.ProcessFailed += OnProcessFailed;
             _coreWeb.DownloadStarting += OnWebDownloadStarting;
             _coreWeb.PermissionRequested += OnWebPermissionRequested;
             if (AllowRequestedNewWindow)
                 _coreWeb.NewWindowRequested += OnNewWindowRequested;
-            _coreWeb.WebResourceResponseReceived += OnWebResourceResponsedReceived;
+            _coreWeb.WebResourceResponseReceived += OnWebResourceResponseReceived;
             if (CefSharpSetting.DisabledWebSecurity)
                 StartNetwork();
         }
@@ -2716,10 +2716,10 @@ namespace quameVik.CoreCefSharp
                     _coreWeb.DOMContentLoaded -= OnDOMContentLoaded;
                     _coreWeb.WebMessageReceived -= OnReceivedMessage;
                     _coreWeb.FrameNavigationStarting -= OnFrameNavigationStarting;
-                    _coreWeb.FrameNavigationCompleted -= OnFrameNavigationCompeled;
+                    _coreWeb.FrameNavigationCompleted -= OnFrameNavigationCompleted;
                     _coreWeb.ProcessFailed -= OnProcessFailed;
                     _coreWeb.DownloadStarting -= OnWebDownloadStarting;
-                    _coreWeb.WebResourceResponseReceived -= OnWebResourceResponsedReceived;
+                    _coreWeb.WebResourceResponseReceived -= OnWebResourceResponseReceived;
                     if (AllowRequestedNewWindow)
                         _coreWeb.NewWindowRequested -= OnNewWindowRequested;
                     _coreWeb.PermissionRequested -= OnWebPermissionRequested;

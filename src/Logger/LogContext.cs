@@ -20,7 +20,7 @@ namespace quameVik.CoreCefSharp.Logger
         private static string _log_file_name;
 
 
-        static string GetTimiZoneString()
+        static string GetTimeZoneString()
         {
             DateTime currentDateTime = DateTime.Now;
             return $"East 8 TimeZone:{currentDateTime.ConvertToEast8Time():yyyy-MM-dd HH:mm:ss}, " + $"Local TimeZone:{currentDateTime:yyyy-MM-dd HH:mm:ss}\r\n";
@@ -81,7 +81,7 @@ namespace quameVik.CoreCefSharp.Logger
                         }
                         if (!_IsDisposed)
                         {
-                            WriteFileStream($"Starting to write log on " + GetTimiZoneString());
+                            WriteFileStream($"Starting to write log on " + GetTimeZoneString());
                         }
                     }
 
@@ -125,7 +125,7 @@ namespace quameVik.CoreCefSharp.Logger
                     {
                         _writer = new FileStream(_log_file_name, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                     }
-                    string content = "End to write log on " + GetTimiZoneString() + "\r\n";
+                    string content = "End to write log on " + GetTimeZoneString() + "\r\n";
                     UTF8Encoding uTF8 = new UTF8Encoding(true);
                     byte[] array = uTF8.GetBytes(content);
                     _writer?.Write(array, 0, array.Length);
