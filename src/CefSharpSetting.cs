@@ -220,20 +220,20 @@ namespace quameVik.CoreCefSharp
             string WebVersionString = GetFileVersion(appFolder);
             LogContext.Log($"CurrentUser:{curr_runtime_user}, CoreWebView2.dll Ver:{WebVersionString}, Log Folder:{logFolder}", "InitializeSettings", false);
 
-            string webUrl;
-            if (!IsInstalledWebView2(out webUrl))
+            string webVersion;
+            if (!IsInstalledWebView2(out webVersion))
             {
                 LogContext.Close();
                 return false;
             }
 
-            LogContext.Log($"Microsoft EdgeWebView2:{webUrl}", "0.InitializeSettings", false);
-            IsWin7 = webUrl.ContainIgnoreCase(EdgeView.__WIN7_EDGEWEBVIEW_VERSION__);
+            LogContext.Log($"Microsoft EdgeWebView2:{webVersion}", "0.InitializeSettings", false);
+            IsWin7 = webVersion.ContainIgnoreCase(EdgeView.__WIN7_EDGEWEBVIEW_VERSION__);
             IsInitialized = true;
 
             EnableDevTools = debuggingPort > 0;
             IsDebug = EnableDevTools;
-            var foundLang = GetLangName(webUrl);
+            var foundLang = GetLangName(webVersion);
             lang = lang.IsEmpty() ? foundLang : lang;
             if (lang.IsEmpty())
             {

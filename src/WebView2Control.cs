@@ -32,7 +32,7 @@ namespace quameVik.CoreCefSharp
 
         private bool _isPowerChanged = false;
         private PowerModeChangedEventHandler _powerModeChanged;
-        private const int CNST_SIZE = 16;
+        private const int LoadingGifSize = 16;
         private PictureBox _picLoading;
         private bool _IsParentForm = false;
         private const int MaxRetryCount = 2;
@@ -208,8 +208,8 @@ namespace quameVik.CoreCefSharp
                 ((System.ComponentModel.ISupportInitialize)(_picLoading)).BeginInit();
                 _picLoading.BackgroundImageLayout = ImageLayout.Stretch;
                 _picLoading.Image = Resources.loading_16;
-                _picLoading.Size = new Size(CNST_SIZE, CNST_SIZE);
-                _picLoading.Location = new Point((Width - CNST_SIZE) / 2, (Height - CNST_SIZE) / 2);
+                _picLoading.Size = new Size(LoadingGifSize, LoadingGifSize);
+                _picLoading.Location = new Point((Width - LoadingGifSize) / 2, (Height - LoadingGifSize) / 2);
                 _picLoading.TabStop = false;
                 _picLoading.TabIndex = 1;
                 _picLoading.Visible = false;
@@ -1882,8 +1882,8 @@ namespace quameVik.CoreCefSharp
                         {
                             try
                             {
-                                var baiduTxt = Path.GetFileName(jsonObject?.ConvertJsonString("value"));
-                                contents.Add(baiduTxt);
+                                var fileName = Path.GetFileName(jsonObject?.ConvertJsonString("value"));
+                                contents.Add(fileName);
                             }
                             catch
                             {
