@@ -329,7 +329,7 @@ namespace quameVik.CoreCefSharp
 
         private void OnNavigatingStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
-            if (e.Uri.StartsWithIgnoreCase("welmero://") || _isDropFile)
+            if (e.Uri.StartsWithIgnoreCase(EdgeView.__WELMERO_PROTOCOL__) || _isDropFile)
             {
                 e.Cancel = true;
                 Cancel = true;
@@ -351,8 +351,8 @@ namespace quameVik.CoreCefSharp
 
                 OnChangedProgress(0.1);
                 OnLoadingStateChanged(new LoadingStateChangedEventArgs(v.CanGoBack, v.CanGoForward, true));
-                _isAirdroidProtocol = e.Uri.StartsWithIgnoreCase("airdroid://") || e.Uri.StartsWithIgnoreCase("weixin://");
-                if (!e.Uri.IsEmpty() && !e.Uri.EqualsIgnoreCase("about:blank") && !e.Uri.EqualsIgnoreCase("javascript:void(0);"))
+                _isAirdroidProtocol = e.Uri.StartsWithIgnoreCase(EdgeView.__AIRDROID_PROTOCOL__) || e.Uri.StartsWithIgnoreCase(EdgeView.__WEIXIN_PROTOCOL__);
+                if (!e.Uri.IsEmpty() && !e.Uri.EqualsIgnoreCase(EdgeView.__ABOUT_BLANK__) && !e.Uri.EqualsIgnoreCase(EdgeView.__JS_VOID__))
                 {
                     OnNavigating(new WebNavigatingEventArgs(e.Uri, v.CanGoBack, v.CanGoForward));
                     _reloadingUrl = e.Uri;
@@ -473,15 +473,15 @@ namespace quameVik.CoreCefSharp
             var uri = e.Uri;
             if (uri.IsEmpty()) return;
 
-            if (uri.StartsWithIgnoreCase("welmero://"))
+            if (uri.StartsWithIgnoreCase(EdgeView.__WELMERO_PROTOCOL__))
                 OnSendMessage(uri);
-            else if (uri.StartsWithIgnoreCase("weixin://"))
+            else if (uri.StartsWithIgnoreCase(EdgeView.__WEIXIN_PROTOCOL__))
                 OnSendMessage(uri);
-            else if (uri.StartsWithIgnoreCase("airdroid://"))
+            else if (uri.StartsWithIgnoreCase(EdgeView.__AIRDROID_PROTOCOL__))
             {
                 try
                 {
-                    var uri2 = uri.Replace("airdroid://", "");
+                    var uri2 = uri.Replace(EdgeView.__AIRDROID_PROTOCOL__, "");
                     if (uri2.IsEmpty()) return;
 
                     var splits = uri2.Split(new[] { '?' }, StringSplitOptions.RemoveEmptyEntries);
@@ -520,7 +520,7 @@ namespace quameVik.CoreCefSharp
                 {
                 }
             }
-            else if (uri.EqualsIgnoreCase("about:blank"))
+            else if (uri.EqualsIgnoreCase(EdgeView.__ABOUT_BLANK__))
             {
                 e.Cancel = true;
             }
@@ -1684,55 +1684,13 @@ namespace quameVik.CoreCefSharp
             var script = string.Empty;
 
             if (AllowMouseDown)
-                script = @"(function() {
-                document.addEventListener('mousedown', event => {              
-                    event.preventDefault();
-                    window.chrome.webview.postMessage({
-                        type: 'MouseDown',
-                        x: event.clientX,
-                        y: event.clientY
-                    }, {passive: true});                    
-                })})();";
+                script = EdgeView.MouseScript;
 
             if (AllowDrop || AllowWebBrowserDrop)
             {
                 if (CefSharpSetting.IsWin7)
                 {
-                    script += @"
-(function() {
-                document.addEventListener('dragenter', event => {
-                    event.preventDefault();
-                     window.chrome.webview.postMessage({
-                        type: 'DragEnter',
-                        x: event.clientX,
-                        y: event.clientY
-                    });
-                });
-
-                document.addEventListener('dragover', event => {
-                    event.preventDefault();
-                    window.chrome.webview.postMessage({
-                        type: 'DragOver',
-                        x: event.clientX,
-                        y: event.clientY
-                    });
-                });
-
-                document.addEventListener('drop', async event => {
-                    event.preventDefault();
-
-                    var fileList = [];
-                    for (const file of event.dataTransfer.files) {
-                        fileList.push(file.name);
-                    }
-
-                    window.chrome.webview.postMessage({
-                        type: 'DragDrop',
-                        x: event.clientX,
-                        y: event.clientY,
-                        FileList: fileList
-                    });
-                })})();";
+                    script += EdgeView.DragScript;
                 }
                 else
                 {
@@ -2101,7 +2059,7 @@ namespace quameVik.CoreCefSharp
                     url = _preInitializeStartUrl; //优先使用预先加载的页面链接
                 url = url.FormatUrl();
 
-                _isFileProtocol = url.StartsWithIgnoreCase("file:///");
+                _isFileProtocol = url.StartsWithIgnoreCase(EdgeView.__FILE_PROTOCOL__);
                 if (!_InitializedCoreWebView2)
                 {
                     InitializeCoreWebView2Setting();
@@ -2126,7 +2084,7 @@ namespace quameVik.CoreCefSharp
                 InitializeCoreWebEvents();
                 CreateCustomContextMenu();
                 _coreWeb.Settings.IsWebMessageEnabled = true;
-                _documentUrlScriptId = await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync("window.chrome.webview.postMessage(window.document.URL);");
+                _documentUrlScriptId = await _coreWeb.AddScriptToExecuteOnDocumentCreatedAsync(EdgeView.__DOCUMENT_URL_SCRIPT__);
 
                 LogContext.Log("Successful initialization!", nameof(InitializeAsync));
             }
