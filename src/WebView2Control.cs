@@ -985,12 +985,12 @@ namespace quameVik.CoreCefSharp
                 var ratio = dpi * 1.0 / 96.0;
                 if (ScrollBarsEnabled)
                 {
-                    width = 15;
-                    height = 40;
+                    width = CefSharpSetting.__BODY_WIDTH__;
+                    height = CefSharpSetting.__BODY_HEIGHT__;
 
                     if (_IsParentForm)
                     {
-                        width = (int)(15 * ratio);
+                        width = (int)(CefSharpSetting.__BODY_WIDTH__ * ratio);
                         if (dpi == 96) height += 20;
                         else if (dpi == 120) height += 35;
                         else height += 45;
