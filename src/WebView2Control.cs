@@ -1127,7 +1127,6 @@ namespace quameVik.CoreCefSharp
                 {
                     _webView.Invoke(new MethodInvoker(() =>
                     {
-                        var result = string.Empty;
                         if (CefSharpSetting.IsWin7)
                             _webView?.ExecuteScriptAsync(method, args);
                         else
@@ -1187,8 +1186,7 @@ namespace quameVik.CoreCefSharp
             if (pt.Y == 0)
                 return;
 
-            var script = string.Format("window.scrollTo({0}, {1});", pt.X, pt.Y);
-            script = "window.scrollTo({top: " + $"{pt.Y}, " + "behavior: 'smooth'});";
+            var script = "window.scrollTo({top: " + $"{pt.Y}, " + "behavior: 'smooth'});";
             LogContext.Log("Scroll:" + script, nameof(ScrollTo));
             try
             {
