@@ -487,7 +487,7 @@ namespace quameVik.CoreCefSharp
                     var splits = uri2.Split(new[] { '?' }, StringSplitOptions.RemoveEmptyEntries);
                     if (splits.Length == 1 || splits.Length == 2)
                     {
-                        var av = string.Empty;
+                        var message = string.Empty;
                         var json = new JsonObject() { { "action", splits[0] } };
                         if (splits.Length == 2)
                         {
@@ -511,9 +511,9 @@ namespace quameVik.CoreCefSharp
                                 }
                             }
                         }
-                        av = JsonParser.SaveString(json);
-                        if (!av.IsEmpty())
-                            OnSendMessage(av);
+                        message = JsonParser.SaveString(json);
+                        if (!message.IsEmpty())
+                            OnSendMessage(message);
                     }
                 }
                 catch

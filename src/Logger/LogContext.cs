@@ -126,8 +126,8 @@ namespace quameVik.CoreCefSharp.Logger
                         _writer = new FileStream(_log_file_name, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                     }
                     string content = "End to write log on " + GetTimeZoneString() + "\r\n";
-                    UTF8Encoding uTF8 = new UTF8Encoding(true);
-                    byte[] array = uTF8.GetBytes(content);
+                    UTF8Encoding encoding = new UTF8Encoding(true);
+                    byte[] array = encoding.GetBytes(content);
                     _writer?.Write(array, 0, array.Length);
                     _writer?.Flush();
 
@@ -163,12 +163,12 @@ namespace quameVik.CoreCefSharp.Logger
             }
         }
 
-        static void WriteFileStream(string fs)
+        static void WriteFileStream(string text)
         {
             try
             {
-                UTF8Encoding uTF8 = new UTF8Encoding(true);
-                byte[] array = uTF8.GetBytes(fs + "\r\n");
+                UTF8Encoding encoding = new UTF8Encoding(true);
+                byte[] array = encoding.GetBytes(text + "\r\n");
                 _writer?.Write(array, 0, array.Length);
                 array = null;
             }
